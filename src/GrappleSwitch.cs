@@ -88,9 +88,8 @@ namespace Celeste.Mod.CoopSummit
         public override void Awake(Scene scene)
         {
             base.Awake(scene);
-            // The switch starts pressed when the flag is NOT set. The condition is kept exactly as
-            // written.
-            if (Persistent && !SceneAs<Level>().Session.GetFlag(flag))
+            // A persistent switch whose flag is already set starts pressed, silently.
+            if (Persistent && SceneAs<Level>().Session.GetFlag(flag))
             {
                 Push(true);
             }

@@ -56,6 +56,29 @@ namespace Celeste.Mod.CoopSummit.Tests
             AddSwitch(100, 20, ("mode", "DestroySpinners"), ("flag", "spinners")).Push();
             Assert.Empty(Level.Tracker.GetEntities<CrystalStaticSpinner>());
             Assert.False(Level.Session.GetFlag("spinners"));
+
+            AddSwitch(100, 140, ("flag", "door")).Push();
+            Assert.True(Level.Session.GetFlag("door"));
+            AddSwitch(150, 140, ("mode", "Unknown"), ("flag", "unknown"), ("sprite", "unknown")).Push();
+            Assert.True(Level.Session.GetFlag("unknown"));
+        }
+
+        [Fact]
+        public void PersistentSwitchStartsPressedWhenItsFlagIsSet()
+        {
+            TempleGate gate = AddGate(300);
+            GrappleSwitch unset = AddSwitch(200, 184, ("mode", "NearestTempleGate"), ("flag", "door"));
+            Assert.True(unset.Collidable);
+            Assert.False(gate.Open);
+
+            Level = NewRoom();
+            Level.Session.SetFlag("door");
+            gate = AddGate(300);
+            GrappleSwitch set = AddSwitch(200, 184, ("mode", "NearestTempleGate"), ("flag", "door"));
+            Assert.False(set.Collidable);
+            Assert.Equal(206, set.X);
+            Assert.True(gate.Open);
+            Assert.DoesNotContain("button_activate", Output.ToString());
         }
 
         [Fact]
