@@ -1,3 +1,4 @@
+using Celeste.Mod.CoopHelper;
 using Celeste.Mod.JackalHelper.Entities;
 using Microsoft.Xna.Framework;
 using Xunit;
@@ -56,6 +57,20 @@ namespace Celeste.Mod.CoopSummit.Tests
             Throw(block, fromLeft: false);
             Step(60);
             Assert.Equal(new Vector2(200, 184), block.Position);
+        }
+
+        [Fact]
+        public void WithoutCoopHelperAtLoadNothingIsRegisteredAndTheBlockStillSlides()
+        {
+            // Loaded after the mod, as if it had been missing when the mod loaded.
+            var coopHelper = new CoopHelperModule();
+            coopHelper.Load();
+            GrappleBlock block = AddBlock(200, 100);
+            Throw(block, fromLeft: true);
+            Step(40);
+            Assert.Equal(152, block.X);
+            Assert.Empty(coopHelper.SyncedTypes);
+            Assert.Empty(coopHelper.Sent);
         }
 
         [Fact]

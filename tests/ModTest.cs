@@ -1,9 +1,13 @@
 using System;
+using System.Collections;
 using System.IO;
 using System.Linq;
+using System.Reflection;
+using Celeste.Mod.CoopHelper;
 using Celeste.Mod.JackalHelper.Entities;
 using Microsoft.Xna.Framework;
 using Monocle;
+using MonoMod.ModInterop;
 using MonoMod.Utils;
 using Xunit;
 
@@ -13,8 +17,9 @@ using Xunit;
 namespace Celeste.Mod.CoopSummit.Tests
 {
     /// <summary>
-    /// Plays the loader and the game for each test: the sprites merged, the mod loaded, and a room
-    /// with a floor of tiles at Y 200; the sound lines are caught in Output.
+    /// Plays the loader and the game for each test: the sprites merged, CoopHelper loaded where
+    /// coop is asked for, the mod loaded, and a room with a floor of tiles at Y 200; the sound
+    /// lines are caught in Output.
     /// </summary>
     public abstract class ModTest : IDisposable
     {
@@ -23,15 +28,25 @@ namespace Celeste.Mod.CoopSummit.Tests
         protected Level Level;
         private int nextID;
 
-        protected ModTest()
+        protected ModTest(bool coop = false)
         {
             Console.SetOut(Output);
             GFX.SpriteBank.Load(Path.Combine(AppContext.BaseDirectory, "Graphics", "Sprites.xml"));
+            // A fresh game: no mod has exported anything yet.
+            ((IDictionary)typeof(ModInteropManager).GetField("exports", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null)).Clear();
+            if (coop)
+            {
+                new CoopHelperModule().Load();
+            }
             Module.Load();
             Level = NewRoom();
         }
 
-        public void Dispose() => Module.Unload();
+        public void Dispose()
+        {
+            Level.End();
+            Module.Unload();
+        }
 
         protected Level NewRoom()
         {
@@ -56,6 +71,13 @@ namespace Celeste.Mod.CoopSummit.Tests
             var block = new GrappleBlock(Data(x, y, 16, 16, values), Vector2.Zero);
             Level.Add(block);
             return block;
+        }
+
+        protected TempleGate AddGate(float x, string levelID = "room")
+        {
+            var gate = new TempleGate(new Vector2(x, 100), TempleGate.Types.NearestSwitch, levelID);
+            Level.Add(gate);
+            return gate;
         }
 
         protected GrappleSwitch AddSwitch(float x, float y, params (string, object)[] values)

@@ -7,13 +7,6 @@ namespace Celeste.Mod.CoopSummit.Tests
 {
     public class SwitchTests : ModTest
     {
-        private TempleGate AddGate(float x, string levelID = "room")
-        {
-            var gate = new TempleGate(new Vector2(x, 100), TempleGate.Types.NearestSwitch, levelID);
-            Level.Add(gate);
-            return gate;
-        }
-
         [Fact]
         public void GrappleOnTheFacePressesTheSwitchAndFromTheBackAttaches()
         {
