@@ -1,4 +1,4 @@
-// Stand-in for the game: its platforms, player, level, map data and the vanilla entities the mod uses.
+// Stand-in for the game and its loader's module API: platforms, player, level, map data and the vanilla entities the mod uses.
 using System;
 using System.Collections.Generic;
 using Microsoft.Xna.Framework;
@@ -247,7 +247,7 @@ namespace Celeste
         {
         }
 
-        public void Destroy(bool boss = false) => RemoveSelf();
+        public void Destroy(bool boss) => RemoveSelf();
     }
 
     public static class FallingBlock
