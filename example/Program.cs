@@ -123,11 +123,14 @@ namespace Example
         // Steps frames at 60 a second until nothing has moved for half a second, or for 10 s at most.
         private static void Settle(Level level)
         {
+            string Positions() => string.Join(" ", level.Entities.Select(entity => entity.Position));
+            string before = Positions();
             for (int still = 0, frame = 0; still < 30 && frame < 600; frame++)
             {
-                string before = string.Join(" ", level.Entities.Select(entity => entity.Position));
                 level.Update();
-                still = string.Join(" ", level.Entities.Select(entity => entity.Position)) == before ? still + 1 : 0;
+                string after = Positions();
+                still = after == before ? still + 1 : 0;
+                before = after;
             }
         }
 

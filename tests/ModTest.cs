@@ -50,10 +50,11 @@ namespace Celeste.Mod.CoopSummit.Tests
 
         protected Level NewRoom()
         {
-            Engine.Scene = new Level();
-            ((Level)Engine.Scene).Add(new SolidTiles(new Vector2(0, 200), 400, 16));
+            var level = new Level();
+            Engine.Scene = level;
+            level.Add(new SolidTiles(new Vector2(0, 200), 400, 16));
             nextID = 0;
-            return (Level)Engine.Scene;
+            return level;
         }
 
         protected EntityData Data(float x, float y, int width, int height, params (string Key, object Value)[] values) => new EntityData

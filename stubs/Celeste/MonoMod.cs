@@ -83,17 +83,22 @@ namespace MonoMod.Utils
             throw new MissingMemberException(target.GetType().Name, name);
         }
 
-        public T Get<T>(string name) => (T)(Find(name) is FieldInfo field ? field.GetValue(target) : ((PropertyInfo)Find(name)).GetValue(target));
+        public T Get<T>(string name)
+        {
+            MemberInfo member = Find(name);
+            return (T)(member is FieldInfo field ? field.GetValue(target) : ((PropertyInfo)member).GetValue(target));
+        }
 
         public void Set(string name, object value)
         {
-            if (Find(name) is FieldInfo field)
+            MemberInfo member = Find(name);
+            if (member is FieldInfo field)
             {
                 field.SetValue(target, value);
             }
             else
             {
-                ((PropertyInfo)Find(name)).SetValue(target, value);
+                ((PropertyInfo)member).SetValue(target, value);
             }
         }
 
