@@ -38,11 +38,6 @@ namespace Celeste.Mod.CoopSummit
         private static readonly float MaxFallSpeed = 160f;
 
         private GrappleBlockState state = new GrappleBlockState();
-        /// <summary>
-        /// Set while ApplyState starts a coroutine so Slide keeps the remote SlideTarget instead of
-        /// recomputing it from the hit side.
-        /// </summary>
-        private bool applyingRemoteState = false;
 
         public GrappleBlock(EntityData data, Vector2 offset)
                 : base(data.Position + offset, data.Width, data.Height, false)
@@ -117,7 +112,8 @@ namespace Celeste.Mod.CoopSummit
             float hookPosY = grapHook?.Get<Vector2>("Position").Y ?? Position.Y;
 
             float startPos = Position.X;
-            if (!applyingRemoteState)
+            // A replayed slide keeps the SlideTarget that ApplyState received.
+            if (grappleHook != null)
             {
                 // Example: X = 100, SlideDistance 48, hit from the left side gives target 52,
                 // otherwise 148.
@@ -298,8 +294,6 @@ namespace Celeste.Mod.CoopSummit
         {
             if (stateobj is GrappleBlockState be)
             {
-                applyingRemoteState = true;
-
                 // Snaps to the sender's position before replaying the slide; the direction comes
                 // from whether the target lies left of that position.
                 if (be.Sliding && !state.Sliding)
@@ -324,10 +318,6 @@ namespace Celeste.Mod.CoopSummit
                     state.Sliding = false;
                     Add(currentCoroutine = new Coroutine(Fall(be.ShakeFall)));
                 }
-
-                // Coroutines run later, but Slide reads applyingRemoteState synchronously in its
-                // first step, which happens on the Add above.
-                applyingRemoteState = false;
             }
         }
 
