@@ -213,9 +213,8 @@ namespace Celeste.Mod.CoopSummit
 
         private void Effect_DestroySpinners(bool immediate)
         {
-            foreach (Entity e in Scene.Tracker.GetEntities<CrystalStaticSpinner>())
+            foreach (CrystalStaticSpinner spinner in Scene.Tracker.GetEntities<CrystalStaticSpinner>())
             {
-                CrystalStaticSpinner spinner = (CrystalStaticSpinner)e;
                 Audio.Play("event:/game/06_reflection/boss_spikes_burst");
                 spinner.Destroy(true);
             }
