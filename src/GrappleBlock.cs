@@ -292,31 +292,31 @@ namespace Celeste.Mod.CoopSummit
         /// </summary>
         public void ApplyState(object stateobj)
         {
-            if (stateobj is GrappleBlockState be)
+            if (stateobj is GrappleBlockState remote)
             {
                 // Snaps to the sender's position before replaying the slide; the direction comes
                 // from whether the target lies left of that position.
-                if (be.Sliding && !state.Sliding)
+                if (remote.Sliding && !state.Sliding)
                 {
                     currentCoroutine?.RemoveSelf();
-                    state.Position = be.Position;
-                    MoveH(be.Position.X - Position.X);
-                    MoveV(be.Position.Y - Position.Y);
-                    state.SlideTarget = be.SlideTarget;
+                    state.Position = remote.Position;
+                    MoveH(remote.Position.X - Position.X);
+                    MoveV(remote.Position.Y - Position.Y);
+                    state.SlideTarget = remote.SlideTarget;
                     state.Falling = false;
                     state.Sliding = true;
-                    Add(currentCoroutine = new Coroutine(Slide(null, be.SlideTarget < be.Position.X)));
+                    Add(currentCoroutine = new Coroutine(Slide(null, remote.SlideTarget < remote.Position.X)));
                 }
 
-                else if (be.Falling && !state.Falling)
+                else if (remote.Falling && !state.Falling)
                 {
                     currentCoroutine?.RemoveSelf();
-                    state.Position = be.Position;
-                    MoveH(be.Position.X - Position.X);
-                    MoveV(be.Position.Y - Position.Y);
+                    state.Position = remote.Position;
+                    MoveH(remote.Position.X - Position.X);
+                    MoveV(remote.Position.Y - Position.Y);
                     state.Falling = true;
                     state.Sliding = false;
-                    Add(currentCoroutine = new Coroutine(Fall(be.ShakeFall)));
+                    Add(currentCoroutine = new Coroutine(Fall(remote.ShakeFall)));
                 }
             }
         }
