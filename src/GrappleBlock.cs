@@ -266,10 +266,6 @@ namespace Celeste.Mod.CoopSummit
             }
         }
 
-
-
-
-
         /// <summary>
         /// Read order must match WriteState exactly: Falling, ShakeFall, Sliding, Position,
         /// SlideTarget.

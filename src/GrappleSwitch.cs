@@ -220,15 +220,6 @@ namespace Celeste.Mod.CoopSummit
             }
         }
 
-
-
-
-
-
-
-
-
-
         /// <summary>
         /// Read order must match WriteState: the pressed bool, then the flag string.
         /// </summary>
